@@ -285,10 +285,8 @@ namespace PDF2WordUI
                         {
                             if (item2.name == "PDF2WORD")
                             {
-                                // Expiration is in Unix seconds and gets 24 hours of grace. Local
-                                // time is compared against the epoch, so the offset from UTC
-                                // shifts the cutoff.
-                                if( (DateTime.Now- TimeSpan.FromHours(24) - DateTime.UnixEpoch).TotalSeconds <= item2.expiration)
+                                // Expiration is in Unix seconds and gets 24 hours of grace.
+                                if( (DateTime.UtcNow- TimeSpan.FromHours(24) - DateTime.UnixEpoch).TotalSeconds <= item2.expiration)
                                     bRet = true;
                                 else
                                     MessageBox.Show(splash, $"Your activation period for this product has ended. Please, contact support team (support@pdfconverter.example) to request a new activation.", "Authentication Expired");
