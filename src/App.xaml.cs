@@ -85,7 +85,8 @@ namespace PDF2WordUI
 
         /// <summary>
         /// Every path ends in Shutdown(1), whether or not the report is sent. Being async void, it
-        /// shows the prompt on the caller's thread and shuts down only after the post finishes.
+        /// shows the prompt on the caller's thread and shuts down only after the post finishes,
+        /// on the UI thread, since a handler may run on a background or finalizer thread.
         /// </summary>
         internal async void PostToBugSplat(Exception ex)
         {
@@ -105,7 +106,7 @@ namespace PDF2WordUI
                 };
                 await bugsplat.Post(ex, e);
             }
-            Shutdown(1);
+            Dispatcher.Invoke(() => Shutdown(1));
         }
 
         protected override void OnStartup(StartupEventArgs e)
