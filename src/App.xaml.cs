@@ -171,8 +171,8 @@ namespace PDF2WordUI
                 StopLicenseManagement();
             }
 
-            var spotWatch = new Stopwatch();
-            spotWatch.Start();
+            var stopWatch = new Stopwatch();
+            stopWatch.Start();
 
             SplashScreen prevSplash = splash;
             LicensedTo = LicenseManagerWrapper.GetLicenseEmail();
@@ -210,8 +210,8 @@ namespace PDF2WordUI
             base.ShutdownMode = ShutdownMode.OnMainWindowClose;
             // Pads the splash up to 2000 ms from this point; for example, if 500 ms have elapsed,
             // the UI thread sleeps 1500 ms.
-            var timeRemaining = MINIMUM_SPLASH_TIME - (int)spotWatch.ElapsedMilliseconds;
-            spotWatch.Stop();
+            var timeRemaining = MINIMUM_SPLASH_TIME - (int)stopWatch.ElapsedMilliseconds;
+            stopWatch.Stop();
             if (timeRemaining > 0)
             {
                 System.Threading.Thread.Sleep(timeRemaining);
